@@ -568,5 +568,5 @@ public class GridEditor : MonoBehaviour
         public GroovePoint[] groovePoints;
     }
 
-    public enum CurrentAction { None, AddingNotes, RemovingNotes, Interpolating, Storing, Handles, Tempo, };
+    public enum CurrentAction { None, AddingNotes, RemovingNotes, Interpolating, Storing, Handles, Tempo, BeginningInteraction, };
 }

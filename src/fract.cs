@@ -46,7 +46,7 @@ public class fract {
     a.den *= b.den;
     a.num *= b.den;
 
-    return new fract(a.num % b.num, a.den).simplified;
+    return new fract(a.num % (b.num * a.den / b.den), a.den).simplified;
   }
 
   public static bool operator ==(fract a, fract b)
