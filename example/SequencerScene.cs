@@ -13,6 +13,7 @@ public class SequencerScene {
   public readonly MusicManager music;
   public readonly GridEditor editor;
   public readonly GridTrack[] tracks;
+  public readonly InterpolatorHandle interpolator;
   readonly Dictionary<string, (InputField field, Action endEdit)> fields = new Dictionary<string, (InputField, Action)>();
   readonly Dictionary<string, GameObject> buttons = new Dictionary<string, GameObject>();
 
@@ -62,7 +63,7 @@ public class SequencerScene {
 
     var rotator = new GameObject("rotator");
     rotator.transform.position = new Vector3(14f, -1f, 0f);
-    var interpolator = Button<InterpolatorHandle>("interpolator", rotator.transform.position);
+    interpolator = Button<InterpolatorHandle>("interpolator", rotator.transform.position);
     interpolator.transform.parent = rotator.transform;
     interpolator.editor = editor;
     interpolator.rotator = rotator.transform;
