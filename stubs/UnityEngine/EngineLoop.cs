@@ -136,7 +136,7 @@ namespace UnityEngine {
         copies[component] = Attach(copy, (Component)Activator.CreateInstance(component.GetType()), false);
       foreach (var child in original.transform.children)
         CopyTree(child.gameObject, copy.transform, copies);
-      return copy.transform.gameObject;
+      return copy;
     }
 
     static void CopyFields(Component from, Component to, Dictionary<Object, Object> copies) {
