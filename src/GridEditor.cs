@@ -453,9 +453,10 @@ public class GridEditor : MonoBehaviour
     }
 
     /// <summary>
-    /// Blends the four stored grooves. The x sign picks preset 0 (negative) or 1, and the y sign
-    /// picks 2 (negative) or 3. At the origin, weights are 0.5 for each direct and each opposite
-    /// preset. As |x|+|y| grows, the opposite presets fade out.
+    /// Blends the four stored grooves. The x sign picks preset 0 (negative, -0 included) or 1, and
+    /// the y sign picks 2 or 3 the same way, so a negated zero picks the opposite preset. At the
+    /// origin, weights are 0.5 for each direct and each opposite preset. As |x|+|y| grows, the
+    /// opposite presets fade out.
     /// </summary>
     public void InterpolateGrooves(Vector2 _coordinates)
     {
@@ -528,14 +529,14 @@ public class GridEditor : MonoBehaviour
 
     Vector2 SignToGrooveValue(Vector2 _coordinates, int _handleIndex)
     {
-        return new Vector2(grooves[_coordinates.x < 0f ? 0 : 1].groovePoints[_handleIndex].value,
-            grooves[_coordinates.y < 0f ? 2 : 3].groovePoints[_handleIndex].value);
+        return new Vector2(grooves[float.IsNegative(_coordinates.x) ? 0 : 1].groovePoints[_handleIndex].value,
+            grooves[float.IsNegative(_coordinates.y) ? 2 : 3].groovePoints[_handleIndex].value);
     }
 
     Tuple<bool, bool> SignToGrooveActive(Vector2 _coordinates, int _handleIndex)
     {
-        return new Tuple<bool, bool>(grooves[_coordinates.x < 0f ? 0 : 1].groovePoints[_handleIndex].active,
-            grooves[_coordinates.y < 0f ? 2 : 3].groovePoints[_handleIndex].active);
+        return new Tuple<bool, bool>(grooves[float.IsNegative(_coordinates.x) ? 0 : 1].groovePoints[_handleIndex].active,
+            grooves[float.IsNegative(_coordinates.y) ? 2 : 3].groovePoints[_handleIndex].active);
     }
 
     float CleanWeight(float _weight)

@@ -79,7 +79,7 @@ public class GridToggle : MonoBehaviour
             if (GridEditor.currentAction == GridEditor.CurrentAction.BeginningInteraction)
             {
                 Toggle();
-                GridEditor.currentAction = GridEditor.CurrentAction.AddingNotes;
+                GridEditor.currentAction = isToggled ? GridEditor.CurrentAction.AddingNotes : GridEditor.CurrentAction.RemovingNotes;
             }
             else if (GridEditor.currentAction == GridEditor.CurrentAction.AddingNotes &&
                 !isToggled ||

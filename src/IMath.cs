@@ -22,15 +22,15 @@ public static class IMath {
 
   public static int GCD(int pA, int pB)
   {
-    // Stops once pB is not positive, so a negative pB leaves pA unreduced.
-    while (pB > 0)
+    // Works for either sign and returns a divisor that is never negative, so Simplify keeps signs.
+    while (pB != 0)
     {
       int r = pA % pB;
       pA = pB;
       pB = r;
     }
 
-    return pA;
+    return System.Math.Abs(pA);
   }
 
   public static int GCD(int[] pArgs)
@@ -88,6 +88,7 @@ public static class IMath {
         else
         {
           rStatus = -2;
+          continue;
         }
 
         return;
@@ -148,6 +149,7 @@ public static class IMath {
         else
         {
           rStatus = -2;
+          continue;
         }
 
         return;
@@ -186,7 +188,6 @@ public static class IMath {
     // 1/4. An exact multiple falls through to the general search.
     if (pPieces.Length == 1)
     {
-      // The % operator scales pWhole's fields in place, so the caller's fraction is modified here.
       fract r = pWhole % pPieces[0];
 
       if (r != 0)
@@ -217,9 +218,9 @@ public static class IMath {
     }
 
     int num = pWhole.den;
-    // Scales everything by the LCM of the piece denominators so the search runs on integers. For
-    // example, pieces 1/2 and 1/3 give d = 6, so they become 3 and 2.
-    int d = LCM(ints);
+    // Scales everything by the LCM of the piece denominators and the whole's so the search runs on
+    // integers. For example, pieces 1/2 and 1/3 give d = 6, so they become 3 and 2.
+    int d = LCM(LCM(ints), pWhole.den);
 
     for (int i = 0; i < pPieces.Length; i++)
     {
@@ -331,9 +332,8 @@ public static class IMath {
 
   public static float SignedAngle(Vector2 v, Vector2 v2)
   {
-    // This is a raw difference of atan2 values, so the result ranges over (-360, 360) and is not
-    // wrapped to ±180.
-    return 180 / Mathf.PI * (Mathf.Atan2(v2.y, v2.x) - Mathf.Atan2(v.y, v.x));
+    // The difference of atan2 values ranges over (-360, 360), so it is wrapped to [-180, 180).
+    return Mathf.Repeat(180 / Mathf.PI * (Mathf.Atan2(v2.y, v2.x) - Mathf.Atan2(v.y, v.x)) + 180, 360) - 180;
   }
 
   /// Return the signed angle between the given vector and the horizontal Right vector (1, 0).

@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 
 /// <summary>
-/// This is a reference type, so operators and simplify can mutate operands shared with callers. The
+/// This is a reference type, so simplify can mutate a fraction shared with callers. The
 /// denominator is never checked for zero.
 /// </summary>
 [System.Serializable]
@@ -41,8 +41,9 @@ public class fract {
 
   public static fract operator %(fract a, fract b)
   {
-    // This mutates a, which is the caller's left operand. For example, 3/4 % 1/2 gives 6/8 and
-    // then 2/8, which simplifies to 1/4.
+    // Scales a copy, so the caller's left operand stays as it was. For example, 3/4 % 1/2 gives
+    // 6/8 and then 2/8, which simplifies to 1/4.
+    a = new fract(a);
     a.den *= b.den;
     a.num *= b.den;
 
@@ -51,12 +52,12 @@ public class fract {
 
   public static bool operator ==(fract a, fract b)
   {
-    return a.Equals(b);
+    return (object)a == null ? (object)b == null : a.Equals(b);
   }
 
   public static bool operator !=(fract a, fract b)
   {
-    return !a.Equals(b);
+    return !(a == b);
   }
 
   public override bool Equals(object obj)
@@ -72,8 +73,7 @@ public class fract {
       return false;
     }
 
-    // Equality compares reduced forms, so 2/4 equals 1/2. GetHashCode does not reduce, so equal
-    // values may hash differently.
+    // Equality compares reduced forms, so 2/4 equals 1/2, and GetHashCode hashes them too.
     return simplified.den == f.simplified.den && simplified.num == f.simplified.num;
   }
 
@@ -89,7 +89,7 @@ public class fract {
 
   public override int GetHashCode()
   {
-    return num ^ den;
+    return simplified.num ^ simplified.den;
   }
 
   public static implicit operator double(fract f)

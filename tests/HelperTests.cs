@@ -21,11 +21,11 @@ public class FractionTests {
   }
 
   [Fact]
-  public void RemainderScalesTheLeftOperandInPlace() {
+  public void RemainderLeavesTheLeftOperandAsItWas() {
     var left = new fract(3, 4);
     var rest = left % new fract(1, 2);
     Assert.Equal((1, 4), (rest.num, rest.den));
-    Assert.Equal((6, 8), (left.num, left.den));
+    Assert.Equal((3, 4), (left.num, left.den));
   }
 
   [Fact]
@@ -34,6 +34,10 @@ public class FractionTests {
     Assert.True(new fract(1, 2) != new fract(1, 3));
     Assert.False(new fract(1, 2).Equals((fract)null));
     Assert.False(new fract(1, 2).Equals((object)"1/2"));
+    fract none = null;
+    Assert.True(none == null);
+    Assert.True(new fract(1, 2) != none);
+    Assert.True(new fract(-1, 2) != 0);
   }
 }
 
@@ -58,7 +62,14 @@ public class SplitTests {
   public void AnExactMultipleOfOnePieceGoesThroughTheSearch() {
     var whole = new fract(3, 2);
     Assert.Equal(Enumerable.Repeat(new fract(1, 2), 3), IMath.Split(whole, new[] { new fract(1, 2) }));
-    Assert.Equal((6, 4), (whole.num, whole.den));
+    Assert.Equal((3, 2), (whole.num, whole.den));
+  }
+
+  [Fact]
+  public void AWholeThePiecesCannotTileComesBackWhole() {
+    Assert.Equal(new[] { new fract(1, 1) }, IMath.Split(1, new[] { new fract(2, 3), new fract(3, 4) }));
+    Assert.Equal(new[] { new fract(3, 8) }, IMath.Split(new fract(3, 8), new[] { new fract(1, 2), new fract(1, 4) }));
+    Assert.Equal(new[] { new fract(1, 1) }, IMath.Split(1, new[] { new fract(2, 3), new fract(3, 4) }, 0, new[] { 1f, 1f }));
   }
 
   [Fact]
@@ -108,6 +119,7 @@ public class IntegerHelperTests {
     Assert.Equal(6, IMath.GCD(12, 18));
     Assert.Equal(5, IMath.GCD(0, 5));
     Assert.Equal(5, IMath.GCD(5, 0));
+    Assert.Equal(2, IMath.GCD(-4, 6));
     Assert.Equal(4, IMath.GCD(new[] { 8, 12, 20 }));
     Assert.Equal(12, IMath.LCM(4, 6));
     Assert.Equal(60, IMath.LCM(new[] { 4, 6, 5 }));

@@ -168,10 +168,10 @@ public class SequencerTests {
   }
 
   [Fact]
-  public void TheBlendAtTheCentreAveragesSlotsOneAndThree() {
+  public void TheBlendAtTheCentreAveragesAllFourSlots() {
     Output(scene, "click handle 4", "drag handle 4 6 4.5", "click store 0", "click handle 4", "click store 1",
       "click handle 4", "drag handle 4 5.4 4.5", "click store 3", "drag interpolator 14 -1");
-    Assert.Equal(4.95f, HandleX(4), 3);
+    Assert.Equal(5.1f, HandleX(4), 3);
   }
 
   [Fact]
