@@ -89,7 +89,8 @@ public class fract {
 
   public override int GetHashCode()
   {
-    return simplified.num ^ simplified.den;
+    fract reduced = simplified;
+    return reduced.num ^ reduced.den;
   }
 
   public static implicit operator double(fract f)
