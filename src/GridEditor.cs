@@ -16,7 +16,7 @@ public class GridEditor : MonoBehaviour
     [Header("Grid")]
     public int gridLength = 16;
     public float gridWorldWidth = 18f;
-    public UnityEngine.Vector3 gridWorldOffset = new UnityEngine.Vector3(0f, 4.5f, -1f);
+    public Vector3 gridWorldOffset = new Vector3(0f, 4.5f, -1f);
 
     [Header("Refs")]
     public MusicManager musicManager;
@@ -314,7 +314,7 @@ public class GridEditor : MonoBehaviour
             // a grid of 16 gives 4.8.
             float capturedVal = GridCurve.Evaluate((float)gridHandles[i].handleId / (float)gridLength) * gridLength;
             gridHandles[i].transform.localPosition = GridToWorld(capturedVal);
-            gridHandles[i].SetTimeRatio((float)capturedVal / (float)gridLength);
+            gridHandles[i].SetTimeRatio(capturedVal / gridLength);
             lineRendererPositions[i+1] = gridHandles[i].transform.localPosition - gridWorldOffset;
         }
 
@@ -469,9 +469,9 @@ public class GridEditor : MonoBehaviour
             }
 
             float noteTime = ((float)handle.handleId / (float)gridLength);
-            UnityEngine.Vector2 clamped_abs_coordinates = UnityEngine.Vector2.zero;
-            UnityEngine.Vector2 clamped_abs_coordinate_bonus = UnityEngine.Vector2.zero;
-            UnityEngine.Vector2 clamped_abs_coordinate_compl = UnityEngine.Vector2.zero;
+            Vector2 clamped_abs_coordinates = Vector2.zero;
+            Vector2 clamped_abs_coordinate_bonus = Vector2.zero;
+            Vector2 clamped_abs_coordinate_compl = Vector2.zero;
             // This is used as a lerp t, which Mathf.Lerp clamps to 1. Beyond the diamond
             // |x|+|y|=1, only the direct absolute weights apply.
             float poleness = Mathf.Abs(_coordinates.x) + Mathf.Abs(_coordinates.y);
@@ -481,7 +481,7 @@ public class GridEditor : MonoBehaviour
             var active = SignToGrooveActive(_coordinates, i);
             var reversed_active = SignToGrooveActive(-_coordinates, i);
 
-            clamped_abs_coordinates = new UnityEngine.Vector2(Mathf.Abs(_coordinates.x), Mathf.Abs(_coordinates.y));
+            clamped_abs_coordinates = new Vector2(Mathf.Abs(_coordinates.x), Mathf.Abs(_coordinates.y));
 
             // direct weights
             clamped_abs_coordinate_bonus.x += 0.5f * (1f + Mathf.Abs(_coordinates.x));
@@ -491,9 +491,9 @@ public class GridEditor : MonoBehaviour
             clamped_abs_coordinate_compl.x += 0.5f * (1f - Mathf.Abs(_coordinates.x));
             clamped_abs_coordinate_compl.y += 0.5f * (1f - Mathf.Abs(_coordinates.y));
 
-            UnityEngine.Vector2 lerped = new UnityEngine.Vector2(CleanWeight(Mathf.Lerp(clamped_abs_coordinate_bonus.x, clamped_abs_coordinates.x, poleness)),
+            Vector2 lerped = new Vector2(CleanWeight(Mathf.Lerp(clamped_abs_coordinate_bonus.x, clamped_abs_coordinates.x, poleness)),
                                     CleanWeight(Mathf.Lerp(clamped_abs_coordinate_bonus.y, clamped_abs_coordinates.y, poleness)));
-            UnityEngine.Vector2 reversed_lerped = new UnityEngine.Vector2(CleanWeight(Mathf.Lerp(clamped_abs_coordinate_compl.x, 0f, poleness)),
+            Vector2 reversed_lerped = new Vector2(CleanWeight(Mathf.Lerp(clamped_abs_coordinate_compl.x, 0f, poleness)),
                                     CleanWeight(Mathf.Lerp(clamped_abs_coordinate_compl.y, 0, poleness)));
 
             float finalValue = lerped.x * value.x + lerped.y * value.y + reversed_lerped.x * reversed_value.x + reversed_lerped.y * reversed_value.y;
