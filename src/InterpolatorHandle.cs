@@ -67,12 +67,12 @@ public class InterpolatorHandle : MonoBehaviour {
       // The anchor is fixed at the first real movement, so the handle keeps its grab offset and
       // does not jump to the cursor.
       if (Input.mousePosition != inputPosition && !dragging) {
-        anchor = (Vector3)Camera.main.ScreenToWorldPoint(inputPosition) - transform.position;
+        anchor = Camera.main.ScreenToWorldPoint(inputPosition) - transform.position;
         dragging = true;
       }
 
       if (dragging) {
-        Vector3 newPosition = (Vector3)Camera.main.ScreenToWorldPoint(Input.mousePosition);
+        Vector3 newPosition = Camera.main.ScreenToWorldPoint(Input.mousePosition);
         newPosition = new Vector3(newPosition.x - anchor.x, newPosition.y - anchor.y, transform.position.z);
         // Clamping is done in rotator space, so the limit square turns with the rotator.
         newPosition = rotator.InverseTransformPoint(newPosition) / controlCircleSize;
