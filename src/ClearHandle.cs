@@ -11,11 +11,8 @@ public class ClearHandle : MonoBehaviour
 
     [Header("Settings")]
     public Color activeColor;
-    [Header("Settings")]
     public Color inactiveColor;
-    [Header("Settings")]
     public Color overActiveColor;
-    [Header("Settings")]
     public Color overInactiveColor;
 
     private bool isOver;
