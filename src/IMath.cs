@@ -217,7 +217,6 @@ public static class IMath {
       ints[i] = pPieces[i].den;
     }
 
-    int num = pWhole.den;
     // Scales everything by the LCM of the piece denominators and the whole's so the search runs on
     // integers. For example, pieces 1/2 and 1/3 give d = 6, so they become 3 and 2.
     int d = LCM(LCM(ints), pWhole.den);
@@ -227,7 +226,7 @@ public static class IMath {
       ints[i] = (pPieces[i] * d).ToInt();
     }
 
-    num = (pWhole * d).ToInt();
+    int num = (pWhole * d).ToInt();
 
     if (weights != null)
     {
