@@ -119,7 +119,7 @@ public class GridEditor : MonoBehaviour
             var go = Instantiate(gridTogglePrefab, firstHandle.transform);
             go.transform.position = new Vector3(firstHandle.transform.position.x, gridTracks[i].transform.position.y, gridWorldOffset.z);
             go.track = gridTracks[i];
-            go.beatValue = (fract)(0);
+            go.beatValue = 0;
             go.SetBaseScale(4f);
             go.SetTimeRatio(0f);
             toggles[0] = go;

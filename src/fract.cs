@@ -198,7 +198,7 @@ public class fract {
 
     for (int i = 0; i < array.Length; ++i)
     {
-      res[i] = new fract(array[i] * multiplier);
+      res[i] = array[i] * multiplier;
     }
 
     return res;
