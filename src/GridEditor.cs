@@ -312,9 +312,9 @@ public class GridEditor : MonoBehaviour
         {
             // Curve output times gridLength gives a fractional step position. For example, 0.3 on
             // a grid of 16 gives 4.8.
-            float capturedVal = GridCurve.Evaluate((float)gridHandles[i].handleId / (float)gridLength) * gridLength;
-            gridHandles[i].transform.localPosition = GridToWorld(capturedVal);
-            gridHandles[i].SetTimeRatio(capturedVal / gridLength);
+            float stepPosition = GridCurve.Evaluate((float)gridHandles[i].handleId / (float)gridLength) * gridLength;
+            gridHandles[i].transform.localPosition = GridToWorld(stepPosition);
+            gridHandles[i].SetTimeRatio(stepPosition / gridLength);
             lineRendererPositions[i+1] = gridHandles[i].transform.localPosition - gridWorldOffset;
         }
 

@@ -57,12 +57,12 @@ public class TempoHandle : MonoBehaviour {
 
     // For example, starting at 120 with a sensitivity of 0.1, moving +100 px in x and +10 px in y
     // gives (120 + 10) × 2 = 260.
-    float deltaTempo = tempoValueOnInputStart + (Input.mousePosition.x - inputPosition.x) * sensivity.x;
-    deltaTempo *= Mathf.Pow(2, (Input.mousePosition.y - inputPosition.y) * sensivity.y);
+    float newTempo = tempoValueOnInputStart + (Input.mousePosition.x - inputPosition.x) * sensivity.x;
+    newTempo *= Mathf.Pow(2, (Input.mousePosition.y - inputPosition.y) * sensivity.y);
 
     // Writes the rounded tempo to the field. GridEditor.ChangeTempo is then called to apply the
     // change.
-    inputField.text = deltaTempo.ToString("N0");
+    inputField.text = newTempo.ToString("N0");
     editor.ChangeTempo();
   }
 
